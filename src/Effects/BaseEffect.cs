@@ -1,0 +1,9 @@
+namespace drarinex.shared.Effects
+{
+	public abstract class BaseEffect
+	{
+		protected BaseEffect ()
+		{
+		}
+	}
+}

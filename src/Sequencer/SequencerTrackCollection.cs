@@ -1,0 +1,13 @@
+using System.ComponentModel;
+
+namespace drarinex.shared.Sequencer
+{
+    public class SequencerTrackCollection : BindingList<SequencerTrack>
+    {
+        protected override void RemoveItem(int index)
+        {
+            this[index].RaiseRemoving();
+            base.RemoveItem(index);
+        }
+    }
+}

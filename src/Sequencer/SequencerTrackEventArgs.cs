@@ -1,0 +1,38 @@
+using System;
+
+namespace drarinex.shared.Sequencer
+{
+    public class SequencerTrackEventArgs
+        : EventArgs
+    {
+        private SequencerTrack _track;
+
+        public SequencerTrackEventArgs(SequencerTrack track)
+        {
+            _track = track;
+        }
+
+        public SequencerTrack SequencerTrack
+        {
+            get { return _track; }
+            set { _track = value; }
+        }
+    }
+
+    public class SequencerEventArgs
+        : EventArgs
+    {
+        private SequencerEventType _property;
+
+        public SequencerEventArgs(SequencerEventType track)
+        {
+            _property = track;
+        }
+
+        public SequencerEventType EventType
+        {
+            get { return _property; }
+            set { _property = value; }
+        }
+    }
+}
