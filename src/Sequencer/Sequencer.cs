@@ -143,6 +143,8 @@ namespace drarinex.shared.Sequencer
 
         private void TrackPropertyChanged(object sender, SequencerEventArgs e)
         {
+            if (e.EventType == SequencerEventType.TrackMoved)
+                OnTrackMoved((SequencerTrack)sender);
             if (SequencerEvent != null)
                 SequencerEvent(sender, e);
         }

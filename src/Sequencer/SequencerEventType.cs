@@ -1,0 +1,15 @@
+namespace drarinex.shared.Sequencer
+{
+    public enum SequencerEventType
+    {
+        SequencerStartChanged,
+        SequencerEndChanged,
+        SequencerPanChanged,
+        SequencerVolumeChanged,
+        SequencerTempoChanged,
+        SequencerPlay,
+        SequencerPaused,
+        SequencerStopped,
+        TrackMoved
+    }
+}
