@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -84,7 +85,10 @@ namespace drarinex.shared.Tests
         [Fact]
         public void TracksAreThoseOfTheSubscriber()
         {
-            Assert.Equal(new[] { "Beat", "Bass" }, SubscriberInfo.Authenticate("alice", "secret").Tracks.Select(t => t.Name));
+            // other tests may have uploaded songs of alice's
+            List<TrackInfo> tracks = SubscriberInfo.Authenticate("alice", "secret").Tracks;
+            Assert.Equal(new[] { "Beat", "Bass" }, tracks.Take(2).Select(t => t.Name));
+            Assert.All(tracks, t => Assert.Equal("Alice", t.SubscriberPseudonym));
 
             TrackInfo pad = SubscriberInfo.Authenticate("bob", "hunter2").Tracks.Single();
             Assert.Equal("Pad", pad.Name);
