@@ -1,5 +1,9 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using drarinex.shared.Threading;
+using Barrier = drarinex.shared.Threading.Barrier;
 using Xunit;
 
 namespace drarinex.shared.Tests
@@ -8,12 +12,97 @@ namespace drarinex.shared.Tests
     {
         private ThinEvent _event;
 
+        private static Thread Start(ThreadStart work)
+        {
+            Thread thread = new Thread(work);
+            thread.Start();
+            return thread;
+        }
+
+        [Fact]
+        public void BarrierHoldsEveryThreadUntilAllHaveArrivedInEachPhase()
+        {
+            Barrier barrier = new Barrier(3);
+            int[] arrived = new int[2];
+            List<int> seen = new List<int>();
+            Thread[] threads = Enumerable.Range(0, 3).Select(i => Start(() =>
+            {
+                for (int phase = 0; phase < 2; phase++)
+                {
+                    Thread.Sleep(50 * i);
+                    Interlocked.Increment(ref arrived[phase]);
+                    barrier.Await();
+                    lock (seen)
+                        seen.Add(arrived[phase]);
+                }
+            })).ToArray();
+
+            Assert.All(threads, t => Assert.True(t.Join(5000)));
+            Assert.Equal(Enumerable.Repeat(3, 6), seen);
+        }
+
+        [Fact]
+        public void BlockingQueueDequeueWaitsForAnItemAndEnqueueForItsTaking()
+        {
+            BlockingQueue<int> queue = new BlockingQueue<int>();
+            int taken = 0;
+            Thread consumer = Start(() => taken = queue.Dequeue());
+            Assert.False(consumer.Join(200));
+            queue.Enqueue(7);
+            Assert.True(consumer.Join(5000));
+            Assert.Equal(7, taken);
+
+            consumer = Start(() => { Thread.Sleep(300); taken = queue.Dequeue(); });
+            Stopwatch watch = Stopwatch.StartNew();
+            queue.Enqueue(8);
+            Assert.True(watch.ElapsedMilliseconds >= 250);
+            Assert.True(consumer.Join(5000));
+            Assert.Equal(8, taken);
+        }
+
+        [Fact]
+        public void BoundedBufferWaitsWhileFullOrEmptyAndKeepsTheOrder()
+        {
+            BoundedBuffer<int> buffer = new BoundedBuffer<int>();
+            Thread producer = Start(() => { for (int i = 0; i < 300; i++) buffer.Enqueue(i); });
+            Assert.False(producer.Join(300));
+
+            Assert.Equal(Enumerable.Range(0, 300), Enumerable.Range(0, 300).Select(i => buffer.Dequeue()).ToList());
+            Assert.True(producer.Join(5000));
+
+            int taken = 0;
+            Thread consumer = Start(() => taken = buffer.Dequeue());
+            Assert.False(consumer.Join(200));
+            buffer.Enqueue(9);
+            Assert.True(consumer.Join(5000));
+            Assert.Equal(9, taken);
+        }
+
+        [Fact]
+        public void LockFreeStackPopsLastFirstAndWaitsForAPush()
+        {
+            LockFreeStack<int> stack = new LockFreeStack<int>();
+            int popped = 0;
+            Thread consumer = Start(() => popped = stack.Pop());
+            Assert.False(consumer.Join(200));
+            stack.Push(5);
+            Assert.True(consumer.Join(5000));
+            Assert.Equal(5, popped);
+
+            Thread[] pushers = Enumerable.Range(0, 4).Select(p => Start(() => { for (int i = 0; i < 1000; i++) stack.Push(p * 1000 + i); })).ToArray();
+            Assert.All(pushers, t => Assert.True(t.Join(5000)));
+            stack.Push(-1);
+            stack.Push(-2);
+            Assert.Equal(-2, stack.Pop());
+            Assert.Equal(-1, stack.Pop());
+            Assert.Equal(Enumerable.Range(0, 4000), Enumerable.Range(0, 4000).Select(i => stack.Pop()).OrderBy(i => i));
+        }
+
         [Fact]
         public void ThinEventBlocksAWaiterUntilSetAndResets()
         {
             bool passed = false;
-            Thread waiter = new Thread(() => { _event.Wait(); passed = true; });
-            waiter.Start();
+            Thread waiter = Start(() => { _event.Wait(); passed = true; });
 
             // long enough for the waiter to spin out and block on its event
             Thread.Sleep(500);
@@ -23,9 +112,7 @@ namespace drarinex.shared.Tests
             Assert.True(passed);
 
             _event.Reset();
-            passed = false;
-            waiter = new Thread(() => { _event.Wait(); passed = true; });
-            waiter.Start();
+            waiter = Start(() => _event.Wait());
             Assert.False(waiter.Join(300));
             _event.Set();
             Assert.True(waiter.Join(5000));
