@@ -19,6 +19,17 @@ namespace drarinex.shared.Tests
             return thread;
         }
 
+        /// <summary>Starts take on a thread, sees that it waits, then gives; what was taken.</summary>
+        private static T WaitsUntilGiven<T>(System.Func<T> take, ThreadStart give)
+        {
+            T taken = default(T);
+            Thread taker = Start(() => taken = take());
+            Assert.False(taker.Join(200));
+            give();
+            Assert.True(taker.Join(5000));
+            return taken;
+        }
+
         [Fact]
         public void BarrierHoldsEveryThreadUntilAllHaveArrivedInEachPhase()
         {
@@ -45,14 +56,10 @@ namespace drarinex.shared.Tests
         public void BlockingQueueDequeueWaitsForAnItemAndEnqueueForItsTaking()
         {
             BlockingQueue<int> queue = new BlockingQueue<int>();
-            int taken = 0;
-            Thread consumer = Start(() => taken = queue.Dequeue());
-            Assert.False(consumer.Join(200));
-            queue.Enqueue(7);
-            Assert.True(consumer.Join(5000));
-            Assert.Equal(7, taken);
+            Assert.Equal(7, WaitsUntilGiven(queue.Dequeue, () => queue.Enqueue(7)));
 
-            consumer = Start(() => { Thread.Sleep(300); taken = queue.Dequeue(); });
+            int taken = 0;
+            Thread consumer = Start(() => { Thread.Sleep(300); taken = queue.Dequeue(); });
             Stopwatch watch = Stopwatch.StartNew();
             queue.Enqueue(8);
             Assert.True(watch.ElapsedMilliseconds >= 250);
@@ -70,24 +77,14 @@ namespace drarinex.shared.Tests
             Assert.Equal(Enumerable.Range(0, 300), Enumerable.Range(0, 300).Select(i => buffer.Dequeue()).ToList());
             Assert.True(producer.Join(5000));
 
-            int taken = 0;
-            Thread consumer = Start(() => taken = buffer.Dequeue());
-            Assert.False(consumer.Join(200));
-            buffer.Enqueue(9);
-            Assert.True(consumer.Join(5000));
-            Assert.Equal(9, taken);
+            Assert.Equal(9, WaitsUntilGiven(buffer.Dequeue, () => buffer.Enqueue(9)));
         }
 
         [Fact]
         public void LockFreeStackPopsLastFirstAndWaitsForAPush()
         {
             LockFreeStack<int> stack = new LockFreeStack<int>();
-            int popped = 0;
-            Thread consumer = Start(() => popped = stack.Pop());
-            Assert.False(consumer.Join(200));
-            stack.Push(5);
-            Assert.True(consumer.Join(5000));
-            Assert.Equal(5, popped);
+            Assert.Equal(5, WaitsUntilGiven(stack.Pop, () => stack.Push(5)));
 
             Thread[] pushers = Enumerable.Range(0, 4).Select(p => Start(() => { for (int i = 0; i < 1000; i++) stack.Push(p * 1000 + i); })).ToArray();
             Assert.All(pushers, t => Assert.True(t.Join(5000)));

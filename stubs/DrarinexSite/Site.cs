@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Xml.Linq;
@@ -72,41 +73,38 @@ namespace DrarinexSite
             string mode = page + "?" + request.QueryString["mode"];
             byte[] answer;
 
-            lock (_tracks)
+            if (page == "song_manager.php")
             {
-                if (page == "song_manager.php")
-                {
-                    if (!_songs.TryGetValue(Guid(request.QueryString["track_id"]), out answer))
-                    {
-                        response.StatusCode = 404;
-                        return;
-                    }
-                    response.ContentType = "audio/wav";
-                }
-                else if (mode == "requestfilter.php?loginsubscriber")
-                    answer = Xml(Login(HttpUtility.ParseQueryString(Encoding.ASCII.GetString(body.ToArray()))));
-                else if (mode == "requestfilter.php?gettracksbysubscriberguid")
-                {
-                    string subscriber = Guid(request.QueryString["id"]);
-                    answer = Xml(new XElement("tracks", _tracks.Where(t => Guid(Owner(t).Element("guid").Value) == subscriber).Select(Track)));
-                }
-                else if (mode == "requestfilter.php?gettrackbyguid")
-                    answer = Xml(new XElement("tracks", _tracks.Where(t => Id(t) == Guid(request.QueryString["id"])).Select(Track)));
-                else if (mode == "requestfilter.php?mixererror")
-                {
-                    string filename;
-                    string report = Encoding.ASCII.GetString(FilePart(body.ToArray(), out filename));
-                    Console.WriteLine("error report: {0}", report);
-                    ErrorReports.Add(report);
-                    answer = Xml(new XElement("ok"));
-                }
-                else if (mode == "master_song.php?uploadsong")
-                    answer = Xml(Upload(request.Cookies["uniqueid"], body.ToArray()));
-                else
+                if (!_songs.TryGetValue(Guid(request.QueryString["track_id"]), out answer))
                 {
                     response.StatusCode = 404;
                     return;
                 }
+                response.ContentType = "audio/wav";
+            }
+            else if (mode == "requestfilter.php?loginsubscriber")
+                answer = Xml(Login(HttpUtility.ParseQueryString(Encoding.ASCII.GetString(body.ToArray()))));
+            else if (mode == "requestfilter.php?gettracksbysubscriberguid")
+            {
+                string subscriber = Guid(request.QueryString["id"]);
+                answer = Xml(new XElement("tracks", _tracks.Where(t => Guid(Owner(t).Element("guid").Value) == subscriber).Select(Track)));
+            }
+            else if (mode == "requestfilter.php?gettrackbyguid")
+                answer = Xml(new XElement("tracks", _tracks.Where(t => Id(t) == Guid(request.QueryString["id"])).Select(Track)));
+            else if (mode == "requestfilter.php?mixererror")
+            {
+                string filename;
+                string report = Encoding.ASCII.GetString(FilePart(body.ToArray(), out filename));
+                Console.WriteLine("error report: {0}", report);
+                ErrorReports.Add(report);
+                answer = Xml(new XElement("ok"));
+            }
+            else if (mode == "master_song.php?uploadsong")
+                answer = Xml(Upload(request.Cookies["uniqueid"], body.ToArray()));
+            else
+            {
+                response.StatusCode = 404;
+                return;
             }
             response.ContentLength64 = answer.Length;
             response.OutputStream.Write(answer, 0, answer.Length);
@@ -145,9 +143,8 @@ namespace DrarinexSite
             string text = Encoding.GetEncoding(28591).GetString(body);
             int start = text.IndexOf("filename=\"") + 10;
             filename = text.Substring(start, text.IndexOf('"', start) - start);
-            while (text[start] != '\n' || (text[start + 1] != '\n' && text.Substring(start + 1, 2) != "\r\n"))
-                start++;
-            start = text.IndexOf('\n', start + 1) + 1;
+            Match headerEnd = new Regex("\r?\n\r?\n").Match(text, start);
+            start = headerEnd.Index + headerEnd.Length;
             int end = text.LastIndexOf("\r\n" + text.Substring(0, text.IndexOf('\n')).TrimEnd('\r'));
             return body.Skip(start).Take(end - start).ToArray();
         }
