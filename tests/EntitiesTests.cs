@@ -57,6 +57,7 @@ namespace drarinex.shared.Tests
             Assert.Equal("Alice", alice.Pseudonym);
             Assert.Equal("f2df75f564504dd6b3ed666d8fe5e2ec", alice.GuidAsString);
             Assert.Equal("EUR", alice.Currency);
+            Assert.Equal("Zo\u00eb & Co", SubscriberInfo.Authenticate("zoe & co", "rain").Pseudonym);
 
             DrarinexException error = Assert.Throws<DrarinexException>(() => SubscriberInfo.Authenticate("alice", "wrong"));
             Assert.Equal("Unknown user name or wrong password.", error.Message);

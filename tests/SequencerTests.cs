@@ -202,13 +202,15 @@ namespace drarinex.shared.Tests
             Sequencer.Sequencer sequencer = new Sequencer.Sequencer { EndPosition = 1000 };
             sequencer.SequencerTracks.Add(new SequencerTrack(sequencer, Load("bf1ad66232e206246f457cea2291ae38"), 0));
             sequencer.SequencerTracks.Add(new SequencerTrack(sequencer, Load("39c0b6a81cc24fb69d4bc6681695aabb"), 500));
+            sequencer.SequencerTracks.Add(new SequencerTrack(sequencer, Load("b6a90051df514efb9c7c8763ebc6e11d"), 0));
 
             string postData = Encoding.ASCII.GetString(sequencer.Publish(Worker(new List<int>())));
 
             string id = postData.Substring(3, 32);
-            Assert.Equal("id=" + id + "&Channelcount=2&SongId=" + id + "&Tempo=140.00"
+            Assert.Equal("id=" + id + "&Channelcount=3&SongId=" + id + "&Tempo=140.00"
                 + "&trackname1=Beat&trackId1=1&trackowner1=Alice&trackownerId1=1"
-                + "&trackname2=Pad&trackId2=3&trackowner2=Bob&trackownerId2=2", postData);
+                + "&trackname2=Pad&trackId2=3&trackowner2=Bob&trackownerId2=2"
+                + "&trackname3=Rain+%26+Snow&trackId3=4&trackowner3=Zo%c3%ab+%26+Co&trackownerId3=3", postData);
             Assert.Contains(SubscriberInfo.Authenticate("alice", "secret").Tracks, t => t.FlashId == new Guid(id));
             Assert.InRange(Load(id).LengthInMilliseconds, 990, 1000);
         }

@@ -14,7 +14,7 @@ namespace drarinex.shared.Tests
 
         private static Thread Start(ThreadStart work)
         {
-            Thread thread = new Thread(work);
+            Thread thread = new Thread(work) { IsBackground = true };
             thread.Start();
             return thread;
         }
@@ -65,6 +65,15 @@ namespace drarinex.shared.Tests
             Assert.True(watch.ElapsedMilliseconds >= 250);
             Assert.True(consumer.Join(5000));
             Assert.Equal(8, taken);
+
+            // the taking of its item lets the producer go, though another taker waits too
+            int[] takenByEach = new int[2];
+            Thread[] takers = Enumerable.Range(0, 2).Select(i => Start(() => takenByEach[i] = queue.Dequeue())).ToArray();
+            Thread.Sleep(200);
+            Assert.True(Start(() => queue.Enqueue(1)).Join(5000));
+            queue.Enqueue(2);
+            Assert.All(takers, t => Assert.True(t.Join(5000)));
+            Assert.Equal(new[] { 1, 2 }, takenByEach.OrderBy(i => i));
         }
 
         [Fact]

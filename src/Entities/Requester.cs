@@ -135,7 +135,7 @@ namespace drarinex.shared.Entities
 
                 stream = resp.GetResponseStream();
 
-                StringBuilder buffer = new StringBuilder();
+                MemoryStream buffer = new MemoryStream();
 
                 int read = 1;
 
@@ -144,10 +144,10 @@ namespace drarinex.shared.Entities
                     byte[] readBuffer = new byte[16834];
 
                     read = stream.Read(readBuffer, 0, 16834);
-                    buffer.Append(Encoding.ASCII.GetString(readBuffer, 0, read));
+                    buffer.Write(readBuffer, 0, read);
                 }
 
-                return new Response(buffer.ToString(), ((HttpWebResponse)resp).Cookies);
+                return new Response(Encoding.UTF8.GetString(buffer.ToArray()), ((HttpWebResponse)resp).Cookies);
             }
             finally
             {
@@ -187,7 +187,7 @@ namespace drarinex.shared.Entities
 
             foreach (KeyValuePair<string, string> keyValue in postData)
             {
-                data.AppendFormat("{0}={1}&", keyValue.Key, HttpUtility.HtmlEncode(HttpUtility.HtmlDecode(keyValue.Value)));
+                data.AppendFormat("{0}={1}&", keyValue.Key, HttpUtility.UrlEncode(keyValue.Value));
             }
 
             if (data.Length > 0)

@@ -20,8 +20,9 @@ namespace drarinex.shared.Helpers
         public static Bitmap GetBitmapFromResource(Type type, string name)
         {
             // do not want to create the same bitmap twice
-            if (imageCache.ContainsKey(name))
-                return (Bitmap)imageCache[name];
+            lock (imageCache)
+                if (imageCache.ContainsKey(name))
+                    return (Bitmap)imageCache[name];
 
             lock (imageCache)
             {
@@ -30,7 +31,9 @@ namespace drarinex.shared.Helpers
                 // stream when the image is constructed via the Image constructors,
                 // but not from the From{whatever} static methods.
                 // The caller must also keep the stream open for the lifetime of the image object. 
-                Bitmap bitmap = new Bitmap(Image.FromStream(stream));
+                Image image = Image.FromStream(stream);
+                Bitmap bitmap = new Bitmap(image);
+                image.Dispose();
                 stream.Close();
 
                 if (!imageCache.ContainsKey(name))

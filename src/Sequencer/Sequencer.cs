@@ -6,6 +6,8 @@ using drarinex.shared.Entities;
 using System.Text;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
+using System.Web;
 
 namespace drarinex.shared.Sequencer
 {
@@ -291,6 +293,7 @@ namespace drarinex.shared.Sequencer
             }
 
             encoder.Stop();
+            Bass.BASS_StreamFree(stream);
         }
 
         public byte[] Publish(BackgroundWorker worker)
@@ -321,14 +324,14 @@ namespace drarinex.shared.Sequencer
             result.AppendFormat("id={0}&", upload.TrackId);
             result.AppendFormat("Channelcount={0}&", SequencerTracks.Count);
             result.AppendFormat("SongId={0}&", upload.TrackId);
-            result.AppendFormat("Tempo={0}&", Tempo.ToString("0.00"));
+            result.AppendFormat("Tempo={0}&", Tempo.ToString("0.00", CultureInfo.InvariantCulture));
 
             int i = 1;
             foreach (SequencerTrack track in SequencerTracks)
             {
-                result.Append("trackname" + i + "=" + track.Track.TrackInfo.Name + "&");
+                result.Append("trackname" + i + "=" + HttpUtility.UrlEncode(track.Track.TrackInfo.Name) + "&");
                 result.Append("trackId" + i + "=" + track.Track.TrackInfo.Id + "&");
-                result.Append("trackowner" + i + "=" + track.Track.TrackInfo.SubscriberPseudonym + "&");
+                result.Append("trackowner" + i + "=" + HttpUtility.UrlEncode(track.Track.TrackInfo.SubscriberPseudonym) + "&");
                 result.Append("trackownerId" + i + "=" + track.Track.TrackInfo.SubscriberId + "&");
                 i++;
             }

@@ -9,5 +9,12 @@ namespace drarinex.shared.Sequencer
             this[index].RaiseRemoving();
             base.RemoveItem(index);
         }
+
+        protected override void ClearItems()
+        {
+            foreach (SequencerTrack track in this)
+                track.RaiseRemoving();
+            base.ClearItems();
+        }
     }
 }

@@ -249,7 +249,7 @@ namespace drarinex.shared.Sequencer
 
             if (File.Exists(id))
             {
-                stream = new FileStream(id, FileMode.Open);
+                stream = new FileStream(id, FileMode.Open, FileAccess.Read);
                 contentLength = stream.Length;
                 id = "bf1ad66232e206246f457cea2291ae38";
             }

@@ -32,13 +32,15 @@ namespace drarinex.shared.Sequencer
 
             if (cached)
             {
-                track = _trackCache[id];
+                lock (_trackCache)
+                    track = _trackCache[id];
             }
             else
             {
                 track = Track.LoadFromDrarinex(id, trackLoaderWorker);
 
-                _trackCache[id] = track;
+                lock (_trackCache)
+                    _trackCache[id] = track;
             }
 
             return track;

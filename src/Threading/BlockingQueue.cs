@@ -21,10 +21,10 @@ namespace drarinex.shared.Threading
                 // wait to enqueue an item but we must wake up any
                 // other thread to tell it there is data to dequeue
                 m_queue.Enqueue(cell);
-                Monitor.Pulse(m_queue);
+                Monitor.PulseAll(m_queue);
 
-                // Wait until an item is removed by a dequeuer
-                Monitor.Wait(m_queue);
+                // Wait until this item is removed by a dequeuer
+                while (m_queue.Contains(cell)) Monitor.Wait(m_queue);
             }
             finally { Monitor.Exit(m_queue); }
         }
@@ -40,7 +40,7 @@ namespace drarinex.shared.Threading
 
                 // Dequeue the item and wake any enqueuing thread
                 cell = m_queue.Dequeue();
-                Monitor.Pulse(m_queue);
+                Monitor.PulseAll(m_queue);
             }
             finally { Monitor.Exit(m_queue); }
             return cell.m_obj;

@@ -17,7 +17,7 @@ namespace drarinex.shared.Threading
             try
             {
                 // Wait while the buffer is full
-                while (m_queue.Count == s_maxBufferSize - 1)
+                while (m_queue.Count == s_maxBufferSize)
                 {
                     m_producersWaiting++;
                     Monitor.Wait(m_queue);
