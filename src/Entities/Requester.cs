@@ -56,8 +56,7 @@ namespace drarinex.shared.Entities
 
         public static HttpWebRequest BeginRequest(string url, long contentLength, string contentType, string name, string filename, bool useSessionId)
         {
-            HttpWebRequest req;
-            req = (HttpWebRequest)CreateRequest(url, string.Format("multipart/form-data; boundary={0}", Boundary.Substring(2)), useSessionId);
+            HttpWebRequest req = (HttpWebRequest)CreateRequest(url, string.Format("multipart/form-data; boundary={0}", Boundary.Substring(2)), useSessionId);
 
             req.KeepAlive = true;
             req.Timeout = 60000;
@@ -143,7 +142,7 @@ namespace drarinex.shared.Entities
                 {
                     byte[] readBuffer = new byte[16834];
 
-                    read = stream.Read(readBuffer, 0, 16834);
+                    read = stream.Read(readBuffer, 0, readBuffer.Length);
                     buffer.Write(readBuffer, 0, read);
                 }
 
@@ -198,7 +197,7 @@ namespace drarinex.shared.Entities
         #endregion
 
         #region Encoding
-        private static char[] Hexhars = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'a', 'b', 'c', 'd', 'e', 'f' };
+        private static char[] HexChars = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'a', 'b', 'c', 'd', 'e', 'f' };
 
         public static string ByteToHexString(byte[] bytes)
         {
@@ -206,8 +205,8 @@ namespace drarinex.shared.Entities
             for (int i = 0; i < bytes.Length; ++i)
             {
                 int b = bytes[i] & 0xFF;
-                sb.Append(Hexhars[b >> 4]);
-                sb.Append(Hexhars[b & 0xF]);
+                sb.Append(HexChars[b >> 4]);
+                sb.Append(HexChars[b & 0xF]);
             }
             return sb.ToString();
         }
