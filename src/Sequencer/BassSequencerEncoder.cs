@@ -33,9 +33,9 @@ namespace drarinex.shared.Sequencer
             _encoder = BassEnc.BASS_Encode_Start(stream, this.CommandLineArguments, BASSEncode.BASS_ENCODE_PAUSE, null, 0);
         }
 
-        public void Encode(long bytesPerSecond)
+        public void Encode(long bytes)
         {
-            byte[] data = new byte[bytesPerSecond];
+            byte[] data = new byte[bytes];
 
             GCHandle pinnedData = GCHandle.Alloc(data, GCHandleType.Pinned);
 

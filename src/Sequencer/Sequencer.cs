@@ -273,13 +273,13 @@ namespace drarinex.shared.Sequencer
             long end = EndPosition;
             long lastUpdate = 0;
             bool running = true;
-            long spf = Bass.BASS_ChannelSeconds2Bytes(stream, 0.002f);
+            long bytesPerStep = Bass.BASS_ChannelSeconds2Bytes(stream, UpdatePeriod / 1000f);
             encoder.Start(stream);
 
             while (running)
             {
-                start += 2;
-                lastUpdate += 2;
+                start += UpdatePeriod;
+                lastUpdate += UpdatePeriod;
                 if (worker != null && lastUpdate > 1000)
                 {
                     worker.ReportProgress(Convert.ToInt32((100D / end) * start), "Mastering {0}% complete");
@@ -287,7 +287,7 @@ namespace drarinex.shared.Sequencer
                 }
                 UpdateStreams(stream, start);
 
-                encoder.Encode(spf);
+                encoder.Encode(bytesPerStep);
                 if (start >= EndPosition)
                     running = false;
             }
@@ -307,9 +307,7 @@ namespace drarinex.shared.Sequencer
             try
             {
                 UploadSong upload = UploadSong.Upload(mp3file, worker);
-                byte[] postdata = GetMasterPostData(upload);
-
-                return postdata;
+                return GetMasterPostData(upload);
             }
             finally
             {
