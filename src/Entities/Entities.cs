@@ -38,12 +38,12 @@ namespace drarinex.shared.Entities
 
 
 
-			XmlSerializer _serializer = new XmlSerializer(typeof(T));
+			XmlSerializer serializer = new XmlSerializer(typeof(T));
 
 			reader = new XmlTextReader(new StringReader(xml));
 			reader.XmlResolver = null;
 
-			T record = (T)_serializer.Deserialize(reader);
+			T record = (T)serializer.Deserialize(reader);
 
 			reader.Close();
 

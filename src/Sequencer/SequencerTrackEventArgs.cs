@@ -22,17 +22,17 @@ namespace drarinex.shared.Sequencer
     public class SequencerEventArgs
         : EventArgs
     {
-        private SequencerEventType _property;
+        private SequencerEventType _eventType;
 
-        public SequencerEventArgs(SequencerEventType track)
+        public SequencerEventArgs(SequencerEventType eventType)
         {
-            _property = track;
+            _eventType = eventType;
         }
 
         public SequencerEventType EventType
         {
-            get { return _property; }
-            set { _property = value; }
+            get { return _eventType; }
+            set { _eventType = value; }
         }
     }
 }
