@@ -37,9 +37,8 @@ namespace drarinex.shared.Entities
                 fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 byte[] buffer = new byte[UploadChunkSize];
                 long remaining = fs.Length;
-                HttpWebRequest request;
 
-                request = Requester.BeginRequest("master_song.php?mode=uploadsong&from=mixer",
+                HttpWebRequest request = Requester.BeginRequest("master_song.php?mode=uploadsong&from=mixer",
                                                  fs.Length, "audio/mpeg3", "songfile",
                                                  Guid.NewGuid().ToString(), true);
 
@@ -80,8 +79,7 @@ namespace drarinex.shared.Entities
 
                 Response result = Requester.EndRequest(request);
 
-                UploadSong uploadsong = Entity.FromString<UploadSong>(result.Result);
-                return uploadsong;
+                return Entity.FromString<UploadSong>(result.Result);
 
 
             }

@@ -8,9 +8,7 @@ namespace drarinex.shared.Helpers
         {
             if (UseProxy)
             {
-                WebProxy proxy = new WebProxy("127.0.0.1", 8888);
-
-                return proxy;
+                return new WebProxy("127.0.0.1", 8888);
             }
             else
             {
